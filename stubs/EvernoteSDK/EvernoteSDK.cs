@@ -65,14 +65,18 @@ namespace EvernoteSDK
         public void AuthenticateToEvernote()
         {
             string userJson = File.ReadAllText(Path.Combine(host, "user.json"));
-            preferences.SetObjectForKey(JsonSerializer.Deserialize<Evernote.EDAM.Type.User>(userJson), "User");
-            preferences.SetObjectForKey(sharedConsumerKey + ":" + Guid.NewGuid().ToString("N"), "AuthenticationToken");
+            Dictionary<string, object> values = preferences.Load();
+            values["User"] = JsonSerializer.Deserialize<Evernote.EDAM.Type.User>(userJson);
+            values["AuthenticationToken"] = sharedConsumerKey + ":" + Guid.NewGuid().ToString("N");
+            preferences.Save(values);
         }
 
         public void Unauthenticate()
         {
-            preferences.SetObjectForKey(null, "User");
-            preferences.SetObjectForKey(null, "AuthenticationToken");
+            Dictionary<string, object> values = preferences.Load();
+            values.Remove("User");
+            values.Remove("AuthenticationToken");
+            preferences.Save(values);
         }
 
         // Ordered by name so that the same index names the same notebook on every call.
@@ -172,25 +176,15 @@ namespace EvernoteSDK.Advanced
             return Load().TryGetValue(key, out value) ? value : null;
         }
 
-        // A null value removes the key.
-        internal void SetObjectForKey(object value, string key)
+        internal void Save(Dictionary<string, object> values)
         {
-            Dictionary<string, object> values = Load();
-            if (value == null)
-            {
-                values.Remove(key);
-            }
-            else
-            {
-                values[key] = value;
-            }
             using (FileStream stream = File.Create(fileName))
             {
                 Serializer.WriteObject(stream, values);
             }
         }
 
-        private Dictionary<string, object> Load()
+        internal Dictionary<string, object> Load()
         {
             if (!File.Exists(fileName))
             {
