@@ -103,18 +103,19 @@ namespace EvernoteLibrary
             catch (Evernote.EDAM.Error.EDAMUserException exn)
             {
                 string err = exn.Message;
-                // A failure partway through returns only the names collected so far.
-                return retVal;
+                // A failure partway through reaches the caller, which could not tell a partial
+                // or empty list from a real one.
+                throw;
             }
             catch (EvernoteSDK.ENAuthExpiredException exn)
             {
                 string err = exn.Message;
-                return retVal;
+                throw;
             }
             catch (Exception exn)
             {
                 string err = exn.Message;
-                return retVal;
+                throw;
             }
 
             return retVal;

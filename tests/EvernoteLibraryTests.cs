@@ -106,7 +106,7 @@ namespace EvernoteLibrary.Tests
         }
 
         [Fact]
-        public void SignInFailureReachesTheCallerButLaterFailuresGiveAnEmptyList()
+        public void SignInAndLaterFailuresReachTheCaller()
         {
             File.Move(Path.Combine(host, "user.json"), Path.Combine(root, "user.json"));
             Assert.Throws<FileNotFoundException>(() => Notebooks());
@@ -114,7 +114,7 @@ namespace EvernoteLibrary.Tests
             File.Move(Path.Combine(root, "user.json"), Path.Combine(host, "user.json"));
             Notebooks();
             Directory.Delete(host, true);
-            Assert.Equal("", Notebooks());
+            Assert.Throws<DirectoryNotFoundException>(() => Notebooks());
         }
     }
 }
