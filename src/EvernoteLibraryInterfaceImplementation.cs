@@ -186,9 +186,8 @@ namespace EvernoteLibrary
         private static byte[] StreamFile(string filename)
         {
             FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read);
-            // The array length equals the file length; a 10-byte file gives ToInt32(9) + 1 = 10.
             // Files larger than int.MaxValue bytes make Convert throw OverflowException.
-            byte[] resourceData = new byte[Convert.ToInt32(fs.Length - 1) + 1];
+            byte[] resourceData = new byte[Convert.ToInt32(fs.Length)];
             fs.Read(resourceData, 0, Convert.ToInt32(fs.Length));
             fs.Close();
             return resourceData;
