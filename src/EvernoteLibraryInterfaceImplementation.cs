@@ -79,8 +79,8 @@ namespace EvernoteLibrary
                                                               sessionHost);
             EvernoteSDK.ENSession.SetSessionPreferenceFileName(preferenceFileName);
 
-            // Sign-in runs outside the try, so any exception it raises reaches the COM caller
-            // instead of turning into an empty result.
+            // Nothing here catches: an error in sign-in or in the listing reaches the COM caller,
+            // which could not tell an empty or partial list from a real one.
             if (!EvernoteSDK.ENSession.SharedSession.IsAuthenticated)
             {
                 EvernoteSDK.ENSession.SharedSession.AuthenticateToEvernote();
@@ -89,33 +89,13 @@ namespace EvernoteLibrary
             List<EvernoteSDK.ENNotebook> notebooks;
             String retVal = "";
 
-            try
-            {
-                notebooks = EvernoteSDK.ENSession.SharedSession.ListNotebooks();
+            notebooks = EvernoteSDK.ENSession.SharedSession.ListNotebooks();
 
-                foreach (EvernoteSDK.ENNotebook notebook in notebooks)
-                {
-                    // Every name, including the last, is followed by the separator. Two notebooks
-                    // "A" and "B" give "A-^!^-B-^!^-", and an empty list gives "".
-                    retVal += notebook.Name + "-^!^-";
-                }
-            }
-            catch (Evernote.EDAM.Error.EDAMUserException exn)
+            foreach (EvernoteSDK.ENNotebook notebook in notebooks)
             {
-                string err = exn.Message;
-                // A failure partway through reaches the caller, which could not tell a partial
-                // or empty list from a real one.
-                throw;
-            }
-            catch (EvernoteSDK.ENAuthExpiredException exn)
-            {
-                string err = exn.Message;
-                throw;
-            }
-            catch (Exception exn)
-            {
-                string err = exn.Message;
-                throw;
+                // Every name, including the last, is followed by the separator. Two notebooks
+                // "A" and "B" give "A-^!^-B-^!^-", and an empty list gives "".
+                retVal += notebook.Name + "-^!^-";
             }
 
             return retVal;
